@@ -1,0 +1,25 @@
+using UnityEngine;
+public interface IAssetBundleLoader
+{
+    
+
+    /// <summary>
+    /// 资源包加载成功
+    /// </summary>
+    /// <param name="ab"></param>
+    void OnSuccess(AssetBundleFileInfo ab);
+
+
+    /// <summary>
+    /// 资源包加载失败
+    /// </summary>
+    /// <param name="ab"></param>
+    void OnFailed(AssetBundleFileInfo ab);
+}
+
+public enum EAssetBundleLoadStatus
+{
+    Loading = 0,
+    Success,
+    Failed,
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+
+namespace ALVELIA
+{
+    public class SceneAssetList:MonoBehaviour
+    {
+        public Object[] assetList;
+    }
+}
