@@ -16,10 +16,3 @@ public interface IAssetBundleLoader
     /// <param name="ab"></param>
     void OnFailed(AssetBundleFileInfo ab);
 }
-
-public enum EAssetBundleLoadStatus
-{
-    Loading = 0,
-    Success,
-    Failed,
-}

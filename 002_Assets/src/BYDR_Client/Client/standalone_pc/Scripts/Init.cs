@@ -51,7 +51,7 @@ public class Init : MonoBehaviour
         Resources.UnloadUnusedAssets();
         GC.Collect();
 
-        this.RegisterSingleton<VersionMgr>(gameObject);
+        gameObject.RegisterSingleton<VersionMgr>();
         
         installerWindow.btnClose.onClick.AddListener(() =>
         {
@@ -98,7 +98,7 @@ public class Init : MonoBehaviour
 
     private async UniTask TryUpdate()
     {
-        if (SingletonObject<VersionMgr>.Get().updateType != VersionMgr.UpdateType.None)
+        if (SingletonObject<VersionMgr>.Get().updateType != VersionMgr.EUpdateType.None)
         {
             var url = SingletonObject<VersionMgr>.Get().GetApkDownloadUrl() + Util.TimeStamp();
             Debug.Log("webupdate " + url);

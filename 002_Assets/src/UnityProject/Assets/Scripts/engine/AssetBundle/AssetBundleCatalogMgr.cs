@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.Video;
 using YooAsset;
 
 public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
