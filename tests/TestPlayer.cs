@@ -5,7 +5,8 @@ using UnityEngine;
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 // One player folder for the whole run (AppSetting keeps the CDN it read first): the installer example's player
-// data with Resources/cdn.txt pointing at a file:// copy of the sample CDN (stubs/cdn). Setup lays both anew.
+// data with Resources/cdn.txt pointing at a file:// copy of the sample CDN (stubs/cdn). Setup lays both anew;
+// Restart keeps them.
 static class TestPlayer
 {
     public static readonly string Root = (Path.GetTempPath() + "bydr-tests-" + Environment.ProcessId).Replace('\\', '/');
@@ -31,6 +32,12 @@ static class TestPlayer
         Copy(AppContext.BaseDirectory + "cdn", Root + "/cdn");
         File.WriteAllText(Root + "/data/Resources/cdn.txt", "file://" + Cdn);
         Directory.SetCurrentDirectory(Root);
+        Restart(version);
+    }
+
+    // the player started again on the same folder
+    public static void Restart(string version = "1.0.0")
+    {
         sOutput = new StringWriter();
         Console.SetOut(sOutput);
         Console.SetError(sOutput);

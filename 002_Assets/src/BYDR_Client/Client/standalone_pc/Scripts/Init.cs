@@ -98,6 +98,7 @@ public class Init : MonoBehaviour
 
     private async UniTask TryUpdate()
     {
+        errorMsg = "";
         if (SingletonObject<VersionMgr>.Get().updateType != VersionMgr.EUpdateType.None)
         {
             var url = SingletonObject<VersionMgr>.Get().GetApkDownloadUrl() + Util.TimeStamp();
@@ -240,7 +241,7 @@ public class Init : MonoBehaviour
 
     private bool IsGameInPkg()
     {
-        return File.Exists(GetGamePkgDir());
+        return Directory.Exists(GetGamePkgDir());
     }
 
     private string GetGamePkgDir()
@@ -462,6 +463,7 @@ public class Init : MonoBehaviour
     public async UniTask Load()
     {
         this.CreateCacheDir();
+        mPkgInfoList = new TConfigList<StandalonePkgInfo>();
 
         try
         {
@@ -495,7 +497,6 @@ public class Init : MonoBehaviour
 
             if (!String.IsNullOrEmpty(downloadedContent))
             {
-                mPkgInfoList = new TConfigList<StandalonePkgInfo>();
                 mPkgInfoList.LoadContent("yxlr", downloadedContent);
             }
             else
