@@ -61,13 +61,18 @@ namespace UnityEngine
                         {
                             s.CopyTo(bytes);
                         }
-                        bundle.mEntries[entry.FullName.ToLowerInvariant()] = bytes.ToArray();
+                        bundle.mEntries[entry.FullName] = bytes.ToArray();
                     }
                 }
             }
             catch (InvalidDataException)
             {
                 Debug.LogError("Failed to read data for the AssetBundle '" + source + "'.");
+                return null;
+            }
+            if (sLoaded.Any(b => b.mEntries.Keys.SequenceEqual(bundle.mEntries.Keys)))
+            {
+                Debug.LogError("The AssetBundle '" + source + "' can't be loaded because another AssetBundle with the same files is already loaded.");
                 return null;
             }
             bundle.name = Path.GetFileName(source);
@@ -78,9 +83,8 @@ namespace UnityEngine
         // an asset is named by its entry path, its file name, or either without extension
         string Find(string assetName)
         {
-            string n = assetName.ToLowerInvariant();
-            return mEntries.Keys.FirstOrDefault(k => k == n || Path.GetFileName(k) == n || Path.GetFileNameWithoutExtension(k) == n
-                || Path.ChangeExtension(k, null) == n);
+            return mEntries.Keys.FirstOrDefault(k => new[] { k, Path.GetFileName(k), Path.GetFileNameWithoutExtension(k), Path.ChangeExtension(k, null) }
+                .Contains(assetName, System.StringComparer.OrdinalIgnoreCase));
         }
 
         public T LoadAsset<T>(string name) where T : Object
@@ -101,7 +105,7 @@ namespace UnityEngine
         internal bool HasScene(string sceneName)
         {
             string entry = Find(sceneName);
-            return entry != null && entry.EndsWith(".unity");
+            return entry != null && entry.EndsWith(".unity", System.StringComparison.OrdinalIgnoreCase);
         }
 
         public void Unload(bool unloadAllLoadedObjects)

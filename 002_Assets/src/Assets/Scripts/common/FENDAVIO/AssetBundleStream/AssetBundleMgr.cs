@@ -11,8 +11,6 @@ public class AssetBundleMgr : SingletonObject<AssetBundleMgr>
         gameObject.AddComponent<AssetBundleCacheMgr>();
         gameObject.AddComponent<AssetBundleDownloadThreadMgr>();
         gameObject.AddComponent<AssetBundleCatalogMgr>();
-
-        SingletonObject<AssetBundleCatalogMgr>.Get().Load();
     }
 
     public void ReleaseUnused()

@@ -43,8 +43,22 @@ public class AssetBundleStream : BaseStream
         return key;
     }
 
-    public void _LoadSceneAsync(AsyncBundleSceneLoader sceneLoader, string key)
+    public async void _LoadSceneAsync(AsyncBundleSceneLoader sceneLoader, string key)
     {
+        ALVELIA.BundleAssetInfo assetInfo = mBundleAssets.GetStreamName(key);
+        if(assetInfo != null)
+        {
+            sceneLoader.mMainAssetLoader = SingletonObject<AssetBundleCatalogMgr>.Get().LoadScene(assetInfo.bundleName + ".assetbundle");
+            if(sceneLoader.mMainAssetLoader != null && await sceneLoader.mMainAssetLoader.LoadAsync() != null)
+            {
+                AsyncOperation operation = UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(assetInfo.name);
+                while(operation != null && !operation.isDone)
+                {
+                    await Task.Yield();
+                }
+            }
+        }
+        sceneLoader.isLoading = false;
     }
 
     public override AsyncSceneLoader LoadSceneAsync(string key)

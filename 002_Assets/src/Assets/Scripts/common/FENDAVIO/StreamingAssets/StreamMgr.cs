@@ -84,9 +84,12 @@ public class StreamMgr : SingletonObject<StreamMgr>
     private T GetAsset<T>(string assetKey, bool showErrorMsgOnFailed) where T : UnityEngine.Object
     {
         T ret = mStream.GetAsset<T>(assetKey);
-        if(ret != null) return ret;
-        ret = mResourcesStream.GetAsset<T>(assetKey);
-        if(ret != null) return ret;
+        if(ret == null) ret = mResourcesStream.GetAsset<T>(assetKey);
+        if(ret != null)
+        {
+            AddLoadedAssetKey(assetKey);
+            return ret;
+        }
         
         if(showErrorMsgOnFailed)
         {
@@ -102,7 +105,9 @@ public class StreamMgr : SingletonObject<StreamMgr>
 
     public async Task<T> GetAssetAsync<T>(string key) where T:UnityEngine.Object
     {
-        return await mStream.GetAssetAsync<T>(key);
+        T ret = await mStream.GetAssetAsync<T>(key);
+        if(ret != null) AddLoadedAssetKey(key);
+        return ret;
     }
 
     public Task<bool> IsAssetExistsAsync(string key)

@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using ALVELIA;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+// The host's part for the game-side asset system: the player folder (this program's folder: Data/ and persistent/),
+// the game's registration of the managers, then calls to them with what they give back, job by job.
+// The CDN is Data/Resources/cdn.txt's; F12 on standard input saves the loaded keys (job 13).
+public static class Program
+{
+    static void Wait(Func<bool> done)
+    {
+        Player.RunUntil(done, 30);
+    }
+
+    static T Wait<T>(Task<T> task)
+    {
+        Wait(() => task.IsCompleted);
+        return task.Result;
+    }
+
+    static string Text(TextAsset asset)
+    {
+        return asset == null ? "null" : asset.text.Trim();
+    }
+
+    public static int Main(string[] args)
+    {
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        Player.Setup("Data", "persistent", "1.0.0");
+        UniTask<GameObject> setup = GameSetup.Register();
+        Wait(() => setup.Status != UniTaskStatus.Pending);
+        AssetBundleCatalogMgr catalog = SingletonObject<AssetBundleCatalogMgr>.Get();
+        StreamMgr streams = StreamMgr.Get();
+
+        Debug.Log("[6] catalog: " + catalog.infoList.Count + " bundles, package files: " + string.Join(" ", catalog.localFileList).Trim());
+        Debug.Log("[6] remote catalog changed: " + catalog.IsRemoteCatalogChanged() + ", net connected: " + AssetBundleCatalogMgr.IsNetConnected());
+        catalog.StartCheckRemoateCatalogChanged();
+        Player.Run(0.5f);
+        Debug.Log("[6] remote check (coroutine): " + catalog.isRemoteCatalogChanged);
+
+        AssetBundleFileInfo ui = catalog.LoadAssetBundleSync("ui.assetbundle");
+        Debug.Log("[7] sync ui: " + ui.assetBundle.LoadAsset<GameObject>("UILoginWindow") + ", dependency: " + ui.depList[0].fileName + " loaded=" + (ui.depList[0].assetBundle != null));
+        Debug.Log("[7] async xor: " + Text(Wait(catalog.LoadAssetBundleAsync("secret.assetbundle")).assetBundle.LoadAsset<TextAsset>("secret")));
+        Debug.Log("[7] sync offset: " + Text(catalog.LoadAssetBundleSync("offset.assetbundle").assetBundle.LoadAsset<TextAsset>("offset")));
+        Debug.Log("[7] sync package: " + Text(catalog.LoadAssetBundleSync("local.assetbundle").assetBundle.LoadAsset<TextAsset>("local")));
+        Debug.Log("[7] async missing, after its retries: " + (Wait(catalog.LoadAssetBundleAsync("missing.assetbundle")) == null ? "failed" : "loaded"));
+        catalog.Clear();
+        catalog.LoadAssetBundleSync("secret.assetbundle");
+        catalog.ReleaseUnused();
+        Debug.Log("[7] after Clear and ReleaseUnused: ui loaded=" + (ui.assetBundle != null) + ", secret loaded=" + (catalog.FindInfo("secret.assetbundle").assetBundle != null));
+
+        streams.assetRecorder = new AssetRecordList();
+        Debug.Log("[8] GetAsset hello_txt: " + Text(streams.GetAsset<TextAsset>("hello_txt")));
+        Debug.Log("[8] GetAsset logo_txt (Resources): " + Text(streams.GetAsset<TextAsset>("logo_txt")));
+        Debug.Log("[8] TryGetAsset nothing_txt: " + Text(streams.TryGetAsset<TextAsset>("nothing_txt")));
+        Debug.Log("[8] GetAssetAsync offset_txt: " + Text(Wait(streams.GetAssetAsync<TextAsset>("offset_txt"))));
+        Debug.Log("[8] IsAssetExistsAsync local_txt: " + Wait(streams.IsAssetExistsAsync("local_txt")) + ", ContainsKey secret_txt: " + streams.ContainsKey("secret_txt"));
+        Debug.Log("[8] GetLuaAsset main: " + Text(streams.GetLuaAsset("main")) + ", GetSpecialStreamName icon: " + streams.GetSpecialStreamName("icon"));
+        streams.ReleaseUnused();
+        streams.UnloadAllStreams();
+
+        AsyncSceneLoader scene = streams.LoadSceneAsync("Battle_scene");
+        Wait(() => !scene.keepWaiting);
+        Debug.Log("[9] scene loaded: " + SceneManager.GetActiveScene().name);
+
+        string records = Application.dataPath + "/Bundles/script/bundles/room_assets_list";
+        Directory.CreateDirectory(records);
+        Debug.Log("[13] type F12 to save the loaded keys");
+        Player.ReadStandardInput();
+        Player.RunUntil(() => Directory.GetFiles(records).Length > 0, 30);
+        foreach (string file in Directory.GetFiles(records))
+        {
+            Debug.Log("[13] " + file + ": " + File.ReadAllText(file).Replace('\n', ' '));
+        }
+
+        File.WriteAllText("persistent/catalog.bin", "a table to ship");
+        AssetBundleCatalogMgr.EncryptFile("persistent/catalog.bin");
+        byte[] bytes = File.ReadAllBytes("persistent/catalog.bin");
+        AssetBundleCatalogMgr.DecryptFile(ref bytes);
+        Debug.Log("[14] EncryptFile then DecryptFile: " + System.Text.Encoding.UTF8.GetString(bytes));
+        return 0;
+    }
+}
