@@ -4,7 +4,7 @@ using UnityEngine;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-// One player folder for the whole run (AppSetting keeps the CDN it read first): the installer example's player
+// One player folder for the whole run (AppSetting keeps the CDN it read first): the examples' player
 // data with Resources/cdn.txt pointing at a file:// copy of the sample CDN (stubs/cdn). Setup lays both anew;
 // Restart keeps them.
 static class TestPlayer

@@ -1,0 +1,210 @@
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using ALVELIA;
+using Cysharp.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+// the game-side asset system registered as the asset-system example registers it, on a file:// copy of the sample CDN
+public class AssetSystemTests
+{
+    static readonly string CdnCatalog = TestPlayer.Asset + "debug_1.0.0_FileSystem.dornevik";
+    static readonly string CdnCatalogMd5 = TestPlayer.Asset + "debug_1.0.0_FileSystemMd5.dornevik";
+
+    static AssetBundleCatalogMgr Register()
+    {
+        UniTask<GameObject> setup = GameSetup.Register();
+        Assert.True(Player.RunUntil(() => setup.Status != UniTaskStatus.Pending, 5));
+        return SingletonObject<AssetBundleCatalogMgr>.Get();
+    }
+
+    static T Wait<T>(Task<T> task)
+    {
+        Assert.True(Player.RunUntil(() => task.IsCompleted, 30));
+        return task.Result;
+    }
+
+    static string Text(AssetBundleFileInfo info, string asset)
+    {
+        return info.assetBundle.LoadAsset<TextAsset>(asset).text.Trim();
+    }
+
+    [Fact]
+    public void CatalogComesFromTheCdnThenFromTheDiskCache()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        Assert.Equal(11, catalog.infoList.Count);
+        Assert.True(File.Exists(TestPlayer.Cache + File.ReadAllText(CdnCatalogMd5)));
+        Assert.False(catalog.IsRemoteCatalogChanged());
+        Assert.True(AssetBundleCatalogMgr.IsNetConnected());
+
+        File.Delete(CdnCatalog);
+        TestPlayer.Restart();
+        Assert.Equal(11, Register().infoList.Count);
+    }
+
+    [Fact]
+    public void NewCatalogOnTheCdnIsSeenByBothChecks()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        File.WriteAllText(CdnCatalogMd5, "0123456789abcdef0123456789abcdef");
+        Assert.True(catalog.IsRemoteCatalogChanged());
+        catalog.StartCheckRemoateCatalogChanged();
+        Assert.True(Player.RunUntil(() => catalog.isRemoteCatalogChanged, 5));
+
+        File.Delete(CdnCatalogMd5);
+        Assert.False(AssetBundleCatalogMgr.IsNetConnected());
+    }
+
+    [Fact]
+    public void CatalogComesFromThePackageWhenItMatchesTheCdn()
+    {
+        TestPlayer.Setup();
+        string package = TestPlayer.Root + "/data/StreamingAssets/LocalAssets/";
+        File.Move(CdnCatalog, package + "FileSystem.yxlr");
+        File.Copy(CdnCatalogMd5, package + "FileSystemMd5.yxlr");
+        Assert.Equal(11, Register().infoList.Count);
+    }
+
+    [Fact]
+    public void CatalogWithAWrongMd5OrVersionIsRefused()
+    {
+        TestPlayer.Setup();
+        byte[] bytes = File.ReadAllBytes(CdnCatalog);
+        File.WriteAllBytes(CdnCatalog, bytes.Append((byte)1).ToArray());
+        Assert.Empty(Register().infoList);
+        Assert.Empty(Directory.GetFiles(TestPlayer.Cache));
+
+        AssetBundleCatalogMgr.DecryptFile(ref bytes);
+        bytes[0] ^= 1;
+        File.WriteAllBytes(CdnCatalog, bytes);
+        AssetBundleCatalogMgr.EncryptFile(CdnCatalog);
+        File.WriteAllText(CdnCatalogMd5, Util.CalcFileMd5(File.ReadAllBytes(CdnCatalog)));
+        TestPlayer.Restart();
+        Assert.Empty(Register().infoList);
+    }
+
+    [Fact]
+    public void BundlesLoadWithDependenciesFromTheCdnTheDiskCacheAndThePackage()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        AssetBundleFileInfo ui = catalog.LoadAssetBundleSync("UI.assetbundle");
+        Assert.Equal("UILoginWindow", ui.assetBundle.LoadAsset<GameObject>("UILoginWindow").name);
+        Assert.Same(catalog.FindInfo("common.assetbundle"), ui.depList.Single());
+        Assert.NotNull(ui.depList[0].assetBundle);
+        Assert.True(File.Exists(TestPlayer.Cache + ui.md5));
+        Assert.Equal("hello from the xor bundle", Text(Wait(catalog.LoadAssetBundleAsync("secret.assetbundle")), "secret"));
+        Assert.Equal("hello from the offset bundle", Text(catalog.LoadAssetBundleSync("offset.assetbundle"), "offset"));
+        Assert.Equal("hello from the package", Text(catalog.LoadAssetBundleSync("local.assetbundle"), "local"));
+        Assert.False(File.Exists(TestPlayer.Cache + catalog.FindInfo("local.assetbundle").md5));
+
+        foreach (string bundle in Directory.GetFiles(TestPlayer.Asset, "*.assetbundle"))
+        {
+            File.Delete(bundle);
+        }
+        TestPlayer.Restart();
+        Assert.NotNull(Register().LoadAssetBundleSync("ui.assetbundle").assetBundle.LoadAsset<GameObject>("UILoginWindow"));
+    }
+
+    [Fact]
+    public void MissingBundleFailsAfterItsRetriesAndReleaseUnusedKeepsWhatMainBundlesUse()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        Assert.Null(Wait(catalog.LoadAssetBundleAsync("missing.assetbundle")));
+        Assert.Equal(0, catalog.FindInfo("missing.assetbundle").retryCount);
+
+        AssetBundleFileInfo ui = catalog.LoadAssetBundleSync("ui.assetbundle");
+        AssetBundleFileInfo common = ui.depList[0];
+        catalog.Clear();
+        AssetBundleFileInfo offset = catalog.LoadAssetBundleSync("offset.assetbundle");
+        catalog.ReleaseUnused();
+        Assert.Null(ui.assetBundle);
+        Assert.Null(common.assetBundle);
+        Assert.NotNull(offset.assetBundle);
+    }
+
+    [Fact]
+    public void StreamMgrFindsAssetsByKeyInBundlesThenInResources()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        StreamMgr streams = StreamMgr.Get();
+        Assert.Equal("hello from the common bundle", streams.GetAsset<TextAsset>("hello_txt").text.Trim());
+        Assert.Equal("a text from Resources", streams.GetAsset<TextAsset>("logo_txt").text.Trim());
+        Assert.Null(streams.TryGetAsset<TextAsset>("nothing_txt"));
+        Assert.Equal("hello from the offset bundle", Wait(streams.GetAssetAsync<TextAsset>("offset_txt")).text.Trim());
+        Assert.True(Wait(streams.IsAssetExistsAsync("local_txt")));
+        Assert.False(Wait(streams.IsAssetExistsAsync("nothing_txt")));
+        Assert.True(streams.ContainsKey("secret_txt"));
+        Assert.Equal("print('hello from lua')", streams.GetLuaAsset("main").text.Trim());
+        Assert.Equal(Util.MD5Service("icon"), streams.GetSpecialStreamName("Icon"));
+
+        streams.UnloadAllStreams();
+        streams.ReleaseUnused();
+        Assert.Null(catalog.FindInfo("common.assetbundle").assetBundle);
+    }
+
+    [Fact]
+    public void SceneByKeyLoadsItsBundlesThenTheScene()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        var sceneObject = new GameObject("in the old scene");
+        AsyncSceneLoader loader = StreamMgr.Get().LoadSceneAsync("Battle_scene");
+        Assert.True(Player.RunUntil(() => !loader.keepWaiting, 10));
+
+        Assert.Equal("Battle", SceneManager.GetActiveScene().name);
+        Assert.NotNull(catalog.FindInfo("common.assetbundle").assetBundle);
+        Assert.True(sceneObject == null);
+        Assert.NotNull(StreamMgr.Get());
+    }
+
+    [Fact]
+    public void F12SavesTheKeysLoadedWhileRecording()
+    {
+        TestPlayer.Setup();
+        Register();
+        StreamMgr streams = StreamMgr.Get();
+        string list = TestPlayer.Root + "/data/Bundles/script/bundles/room_assets_list/.txt";
+        Directory.CreateDirectory(Path.GetDirectoryName(list));
+        streams.assetRecorder = new AssetRecordList();
+        streams.GetAsset<TextAsset>("hello_txt");
+        streams.GetAsset<TextAsset>("hello_txt");
+        Wait(streams.GetAssetAsync<TextAsset>("offset_txt"));
+        streams.TryGetAsset<TextAsset>("nothing_txt");
+        Player.TypeLine("F12");
+
+        Assert.True(Player.RunUntil(() => File.Exists(list), 2));
+        Assert.Equal(new[] { "hello_txt", "offset_txt" }, File.ReadAllLines(list).Select(l => l.Split('|')[0]));
+    }
+
+    [Fact]
+    public void PackagingHelpersRoundTrip()
+    {
+        TestPlayer.Setup();
+        byte[] data = Encoding.UTF8.GetBytes(string.Concat(Enumerable.Repeat("LZMA round trip ", 500)));
+        string file = TestPlayer.Root + "/file.bin";
+        File.WriteAllBytes(file, data);
+        Init.CompressFileLZMA(file, file + ".lzma");
+        Init.CompressFileLZMA(new MemoryStream(data), file + ".stream.lzma");
+        Assert.True(new FileInfo(file + ".lzma").Length < data.Length / 10);
+        Assert.True(Init.DecompressFileLZMA(file + ".lzma", file + ".out"));
+        Assert.True(Init.DecompressFileLZMA(file + ".stream.lzma", file + ".stream.out"));
+        Assert.Equal(data, File.ReadAllBytes(file + ".out"));
+        Assert.Equal(data, File.ReadAllBytes(file + ".stream.out"));
+        Assert.False(Init.DecompressFileLZMA(file + ".missing", file + ".none"));
+
+        AssetBundleCatalogMgr.EncryptFile(file);
+        byte[] bytes = File.ReadAllBytes(file);
+        Assert.NotEqual(data, bytes);
+        AssetBundleCatalogMgr.DecryptFile(ref bytes);
+        Assert.Equal(data, bytes);
+    }
+}
