@@ -207,4 +207,99 @@ public class AssetSystemTests
         AssetBundleCatalogMgr.DecryptFile(ref bytes);
         Assert.Equal(data, bytes);
     }
+
+    static bool OnDisk(AssetBundleCatalogMgr catalog, string bundle)
+    {
+        string path = TestPlayer.Cache + catalog.FindInfo(bundle).md5;
+        return File.Exists(path) && Util.GetFileMd5FromStream(path) == catalog.FindInfo(bundle).md5;
+    }
+
+    [Fact]
+    public void AssetBundleMgrLoadsThroughTheCacheAndTheDownloadThreads()
+    {
+        TestPlayer.Setup();
+        Register();
+        AssetBundleMgr bundles = AssetBundleMgr.Get();
+        AssetBundleMainAssetLoader lua = bundles.LoadAssetBundleSync("lua.assetbundle");
+        Assert.Equal(EAssetBundleLoadStatus.Success, lua.status);
+        Assert.Equal("print('hello from lua')", lua.assetBundle.LoadAsset<TextAsset>("main").text.Trim());
+        Assert.Equal("hello from the package", bundles.LoadAssetBundleSync("local.assetbundle").assetBundle.LoadAsset<TextAsset>("local").text.Trim());
+
+        string ui = Directory.GetFiles(TestPlayer.Asset, "ui_md5_*").Single();
+        File.Move(ui, ui + ".moved");
+        AssetBundleMainAssetLoader window = bundles.LoadAssetBundleAsync("ui.assetbundle");
+        AssetBundleMainAssetLoader scene = bundles.LoadSceneAssetBundleAsync("scenes.assetbundle");
+        Assert.True(Player.RunUntil(() => TestPlayer.Output.Contains("retry 1:"), 5));
+        File.Move(ui + ".moved", ui);
+        Assert.True(Player.RunUntil(() => window.status == EAssetBundleLoadStatus.Success && scene.status == EAssetBundleLoadStatus.Success, 10));
+        Assert.NotNull(window.assetBundle.LoadAsset<GameObject>("UILoginWindow"));
+        Assert.Equal(new[] { "common.assetbundle", "scenes.assetbundle", "ui.assetbundle" }, window.loadedDepAB.Concat(scene.loadedDepAB).Distinct().OrderBy(n => n));
+
+        bundles.Clear();
+        bundles.ReleaseUnused();
+        AssetBundleCacheMgr cache = SingletonObject<AssetBundleCacheMgr>.Get();
+        Assert.Null(cache.GetLoadedAssetBundle(window.fileInfo.md5));
+        Assert.Null(cache.GetLoadedAssetBundle(lua.fileInfo.md5));
+        Assert.NotNull(cache.GetLoadedAssetBundle(scene.fileInfo.md5));
+        Assert.NotNull(cache.GetLoadedAssetBundle(scene.fileInfo.depList[0].md5));
+    }
+
+    [Fact]
+    public void DownloadGroupsSplitTheirBytesAcrossTheirFilesAndAreDroppedAtTheRetryLimit()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        AssetBundleFileInfo common = catalog.FindInfo("common.assetbundle");
+        AssetBundleFileInfo ui = catalog.FindInfo("ui.assetbundle");
+        File.WriteAllBytes(TestPlayer.Asset + "netfs.yxlr", File.ReadAllBytes(TestPlayer.Asset + common.fileNameWithMd5)
+            .Concat(File.ReadAllBytes(TestPlayer.Asset + ui.fileNameWithMd5)).Append((byte)0).ToArray());
+        var group = new ThreadFileGroupInfo { url = TestPlayer.Asset + "netfs.yxlr" };
+        group.AddFile(common, null);
+        group.AddFile(ui, null);
+        var spent = new ThreadFileGroupInfo { url = TestPlayer.Asset + catalog.FindInfo("lua.assetbundle").fileNameWithMd5, curRetryCount = 10 };
+        spent.AddFile(catalog.FindInfo("lua.assetbundle"), null);
+        AssetBundleDownloadThreadMgr.Get().Retry(spent);
+        AssetBundleDownloadThreadMgr.Get().Retry(group);
+
+        Assert.True(Player.RunUntil(() => OnDisk(catalog, "common.assetbundle") && OnDisk(catalog, "ui.assetbundle"), 10));
+        Assert.False(OnDisk(catalog, "lua.assetbundle"));
+    }
+
+    [Fact]
+    public void BackgroundDownloadFetchesBundlesNotOnDiskButIconsAndWrongMd5s()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        catalog.CollectUnloadedFiles();
+        Assert.Equal(9, catalog.GetUnloadedFileCount());
+        string[] fetched = { "lua.assetbundle", "common.assetbundle", "ui.assetbundle", "scenes.assetbundle", "secret.assetbundle", "offset.assetbundle" };
+        Assert.True(Player.RunUntil(() => catalog.GetUnloadedFileCount() == 0 && fetched.All(b => OnDisk(catalog, b)), 10));
+        Player.Run(0.5f);
+        Assert.False(File.Exists(TestPlayer.Cache + catalog.FindInfo("icon.assetbundle").md5));
+        Assert.False(File.Exists(TestPlayer.Cache + catalog.FindInfo("corrupt.assetbundle").md5));
+    }
+
+    [Fact]
+    public void PrefabPoolReusesDestroyedInstancesAndDestroysUncachedOnesAtLateUpdate()
+    {
+        TestPlayer.Setup();
+        Register();
+        PrefabCacheManager pool = PrefabCacheManager.Get();
+        GameObject prefab = StreamMgr.Get().GetAsset<GameObject>("UILoginWindow_prefab");
+        var parent = new GameObject("parent");
+        GameObject first = pool.Instantiate(prefab, parent.transform);
+        Assert.Same(parent.transform, first.transform.parent);
+        pool.DestroyObject(first);
+        Assert.False(first.activeSelf);
+        Player.Frame();
+        Assert.Same(first, pool.Instantiate(prefab, parent.transform));
+        Assert.True(first.activeSelf);
+        Assert.NotSame(first, pool.Instantiate(prefab, parent.transform));
+
+        GameObject shot = pool.Instantiate(new GameObject("bullet") { tag = "Uncache" }, null);
+        pool.DestroyObject(shot);
+        Assert.False(shot == null);
+        Player.Frame();
+        Assert.True(shot == null);
+    }
 }

@@ -82,6 +82,52 @@ public static class Program
         byte[] bytes = File.ReadAllBytes("persistent/catalog.bin");
         AssetBundleCatalogMgr.DecryptFile(ref bytes);
         Debug.Log("[14] EncryptFile then DecryptFile: " + System.Text.Encoding.UTF8.GetString(bytes));
+
+        // the game run again with an empty disk cache: AssetBundleMgr's path, the prefab pool, the background download
+        Directory.Delete("persistent", true);
+        Player.Setup("Data", "persistent", "1.0.0");
+        setup = GameSetup.Register();
+        Wait(() => setup.Status != UniTaskStatus.Pending);
+        AssetBundleMgr bundles = AssetBundleMgr.Get();
+        AssetBundleMainAssetLoader lua = bundles.LoadAssetBundleSync("lua.assetbundle");
+        Debug.Log("[10] sync lua: " + lua.status + ", " + Text(lua.assetBundle.LoadAsset<TextAsset>("main")));
+        AssetBundleMainAssetLoader local = bundles.LoadAssetBundleSync("local.assetbundle");
+        Debug.Log("[10] sync package: " + local.status + ", " + Text(local.assetBundle?.LoadAsset<TextAsset>("local")));
+        AssetBundleMainAssetLoader window = bundles.LoadAssetBundleAsync("ui.assetbundle");
+        AssetBundleMainAssetLoader battle = bundles.LoadSceneAssetBundleAsync("scenes.assetbundle");
+        Wait(() => window.status != EAssetBundleLoadStatus.None && battle.status != EAssetBundleLoadStatus.None);
+        Debug.Log("[10] async ui: " + window.status + " (" + string.Join(", ", window.loadedDepAB) + "), scene bundle: " + battle.status);
+
+        PrefabCacheManager pool = PrefabCacheManager.Get();
+        GameObject prefab = window.assetBundle.LoadAsset<GameObject>("UILoginWindow");
+        GameObject first = pool.Instantiate(prefab, null);
+        pool.DestroyObject(first);
+        Player.Frame();
+        Debug.Log("[12] " + first.name + " reused by the next Instantiate: " + (pool.Instantiate(prefab, null) == first));
+        GameObject shot = pool.Instantiate(new GameObject("bullet") { tag = "Uncache" }, null);
+        pool.DestroyObject(shot);
+        Player.Frame();
+        Debug.Log("[12] Uncache instance destroyed at LateUpdate: " + (shot == null));
+
+        bundles.Clear();
+        bundles.ReleaseUnused();
+        AssetBundleCacheMgr cache = SingletonObject<AssetBundleCacheMgr>.Get();
+        Debug.Log("[10] after Clear and ReleaseUnused: ui loaded=" + (cache.GetLoadedAssetBundle(window.fileInfo.md5) != null)
+            + ", scene bundle loaded=" + (cache.GetLoadedAssetBundle(battle.fileInfo.md5) != null));
+
+        catalog = SingletonObject<AssetBundleCatalogMgr>.Get();
+        catalog.CollectUnloadedFiles();
+        Debug.Log("[11] bundles to download in the background: " + catalog.GetUnloadedFileCount());
+        Wait(() => catalog.GetUnloadedFileCount() == 0);
+        Player.Run(1);
+        foreach (AssetBundleFileInfo info in catalog.infoList.Values)
+        {
+            Debug.Log("[11] " + info.fileName + " in the disk cache: " + info.IsABExistInDisk());
+        }
+
+        bundles.LoadAssetBundleSync("missing.assetbundle");
+        Player.Run(2.5f);
+        Debug.Log("[10] sync missing, after a retry: " + bundles.LoadAssetBundleSync("missing.assetbundle").status);
         return 0;
     }
 }

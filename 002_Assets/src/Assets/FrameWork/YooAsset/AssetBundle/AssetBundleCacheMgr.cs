@@ -180,7 +180,7 @@ public class AssetBundleCacheMgr : SingletonObject<AssetBundleCacheMgr>, IAssetB
         string localUrl = "";
         if (isInPkg)
         {
-            localUrl = string.Format("{0}/Assets/{1}", Application.streamingAssetsPath, cacheInfo.fileInfo.fileNameWithMd5);
+            localUrl = string.Format("{0}/LocalAssets/{1}", Application.streamingAssetsPath, cacheInfo.fileInfo.fileNameWithMd5);
         }
         else
         {

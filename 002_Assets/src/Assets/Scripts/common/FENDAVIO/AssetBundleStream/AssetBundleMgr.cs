@@ -89,6 +89,9 @@ public class AssetBundleMgr : SingletonObject<AssetBundleMgr>
             return null;
         }
 
-        return new AssetBundleMainAssetLoader();
+        loader = new AssetBundleMainAssetLoader();
+        loader.fileInfo = fileInfo;
+        mAssetBundleMainAssetLoaderList.Add(name, loader);
+        return LoadAssetBundle(name, isSync);
     }
 }
