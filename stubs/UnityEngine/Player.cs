@@ -37,6 +37,7 @@ namespace UnityEngine
         public static int exitCode { get; private set; }
 
         // Player settings and a clean slate: the objects of the last run are destroyed, the clock starts again.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void Setup(string dataPath, string persistentDataPath, string version)
         {
             SynchronizationContext.SetSynchronizationContext(sContext);
