@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using Cysharp.Threading.Tasks;
 using UnityEngine;
+using UnityEngine.LowLevel;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -42,6 +44,9 @@ static class TestPlayer
         Console.SetOut(sOutput);
         Console.SetError(sOutput);
         Player.Setup(Root + "/data", Root + "/persistent", version);
+        // UniTask's runners anew: what the last run left waiting does not run in this one
+        PlayerLoopSystem loop = PlayerLoop.GetDefaultPlayerLoop();
+        PlayerLoopHelper.Initialize(ref loop);
     }
 
     static void Copy(string from, string to)
