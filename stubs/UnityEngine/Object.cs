@@ -155,7 +155,11 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            var component = (Component)Activator.CreateInstance(componentType, true);
+            return Attach((Component)Activator.CreateInstance(componentType, true));
+        }
+
+        Component Attach(Component component)
+        {
             component.mGameObject = this;
             mComponents.Add(component);
             if (component is MonoBehaviour mb)
@@ -223,12 +227,7 @@ namespace UnityEngine
                         }
                     }
                 }
-                clone.mGameObject = copy;
-                copy.mComponents.Add(clone);
-                if (clone is MonoBehaviour mb)
-                {
-                    Player.Added(mb);
-                }
+                copy.Attach(clone);
             }
             foreach (Transform child in transform.mChildren.ToArray())
             {

@@ -153,7 +153,7 @@ namespace UnityEngine
         // frames until Application.Quit or the time limit; true when the player quit
         public static bool Run(float maxSeconds)
         {
-            return RunUntil(() => false, maxSeconds) || sQuit;
+            return RunUntil(() => sQuit, maxSeconds);
         }
 
         // frames until done, Application.Quit or the time limit; true when done
