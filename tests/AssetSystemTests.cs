@@ -131,6 +131,19 @@ public class AssetSystemTests
     }
 
     [Fact]
+    public void BundleThatDoesNotLoadFromTheDiskCacheFailsOnBothPaths()
+    {
+        TestPlayer.Setup();
+        AssetBundleCatalogMgr catalog = Register();
+        File.WriteAllText(TestPlayer.Cache + catalog.FindInfo("lua.assetbundle").md5, "not a bundle");
+        Assert.Null(Wait(catalog.LoadAssetBundleAsync("lua.assetbundle")));
+
+        AssetBundleMainAssetLoader lua = AssetBundleMgr.Get().LoadAssetBundleSync("lua.assetbundle");
+        Assert.Equal(EAssetBundleLoadStatus.Failed, lua.status);
+        Assert.Null(lua.assetBundle);
+    }
+
+    [Fact]
     public void StreamMgrFindsAssetsByKeyInBundlesThenInResources()
     {
         TestPlayer.Setup();
@@ -229,7 +242,10 @@ public class AssetSystemTests
         File.Move(ui, ui + ".moved");
         AssetBundleMainAssetLoader window = bundles.LoadAssetBundleAsync("ui.assetbundle");
         AssetBundleMainAssetLoader scene = bundles.LoadSceneAssetBundleAsync("scenes.assetbundle");
+        Assert.True(window.keepWaiting);
         Assert.True(Player.RunUntil(() => TestPlayer.Output.Contains("retry 1:"), 5));
+        Assert.Same(window, bundles.LoadAssetBundleAsync("ui.assetbundle"));
+        Assert.True(window.keepWaiting);
         File.Move(ui + ".moved", ui);
         Assert.True(Player.RunUntil(() => window.status == EAssetBundleLoadStatus.Success && scene.status == EAssetBundleLoadStatus.Success, 10));
         Assert.NotNull(window.assetBundle.LoadAsset<GameObject>("UILoginWindow"));
@@ -256,13 +272,16 @@ public class AssetSystemTests
         var group = new ThreadFileGroupInfo { url = TestPlayer.Asset + "netfs.yxlr" };
         group.AddFile(common, null);
         group.AddFile(ui, null);
+        AssetBundleMainAssetLoader missing = AssetBundleMgr.Get().LoadAssetBundleAsync("missing.assetbundle");
         var spent = new ThreadFileGroupInfo { url = TestPlayer.Asset + catalog.FindInfo("lua.assetbundle").fileNameWithMd5, curRetryCount = 10 };
         spent.AddFile(catalog.FindInfo("lua.assetbundle"), null);
+        spent.AddFile(catalog.FindInfo("missing.assetbundle"), SingletonObject<AssetBundleCacheMgr>.Get());
         AssetBundleDownloadThreadMgr.Get().Retry(spent);
         AssetBundleDownloadThreadMgr.Get().Retry(group);
 
         Assert.True(Player.RunUntil(() => OnDisk(catalog, "common.assetbundle") && OnDisk(catalog, "ui.assetbundle"), 10));
         Assert.False(OnDisk(catalog, "lua.assetbundle"));
+        Assert.Equal(EAssetBundleLoadStatus.Failed, missing.status);
     }
 
     [Fact]
@@ -295,6 +314,14 @@ public class AssetSystemTests
         Assert.Same(first, pool.Instantiate(prefab, parent.transform));
         Assert.True(first.activeSelf);
         Assert.NotSame(first, pool.Instantiate(prefab, parent.transform));
+
+        // a pooled instance inside one that is destroyed goes back to its own pool
+        var icon = new GameObject("icon");
+        GameObject child = pool.Instantiate(icon, first.transform);
+        pool.DestroyObject(first);
+        Player.Frame();
+        Assert.Same(child, pool.Instantiate(icon, parent.transform));
+        Assert.Same(parent.transform, child.transform.parent);
 
         GameObject shot = pool.Instantiate(new GameObject("bullet") { tag = "Uncache" }, null);
         pool.DestroyObject(shot);

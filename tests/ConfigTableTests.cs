@@ -1,3 +1,4 @@
+using System.Globalization;
 using ALVELIA;
 using Xunit;
 
@@ -15,6 +16,26 @@ public class ConfigTableTests
         Assert.Equal(42, list.values[0].size);
         Assert.Equal("data/a.bin", list.values[1].localFilePath);
         Assert.Equal(7, list.values[1].size);
+    }
+
+    [Fact]
+    public void ValuesReadAsWrittenWhateverTheLineEndsAndTheLocale()
+    {
+        var list = new TConfigList<StandalonePkgInfo>();
+        list.LoadContent("yxlr", "localFilePath\tmd5\r\nbydr.exe\t\"abc123\"\r\n");
+        Assert.Equal("abc123", list.values[0].md5);
+
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            new CSV("scale", "scale\n1.5\n", '\t').GetRowValue(0, "scale", out float scale);
+            Assert.Equal(1.5f, scale);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using ALVELIA;
 using UnityEngine;
 using Xunit;
@@ -94,16 +95,18 @@ public class InstallerTests
         AssertInstalled();
     }
 
+    // a file that fails to download fails the install, but not the other files' downloads
     [Theory]
-    [InlineData("bydr_1.0.0.yxlr", "文件列表下载失败，请检查网络，并重启游戏")]
-    [InlineData("35decedf72a33fd181803fd6bb8739b3.lzma", "游戏文件下载失败，请检查网络，并重启游戏")]
-    public void FailedFileListOrDownloadShowsTheErrorAndRetryInstallsAgain(string cdnFile, string message)
+    [InlineData("bydr_1.0.0.yxlr", "文件列表下载失败，请检查网络，并重启游戏", 0)]
+    [InlineData("68a4800f10d24b71f8249da8aa8519a1.lzma", "游戏文件下载失败，请检查网络，并重启游戏", 2)]
+    public void FailedFileListOrDownloadShowsTheErrorAndRetryInstallsAgain(string cdnFile, string message, int installed)
     {
         TestPlayer.Setup();
         File.Move(TestPlayer.Asset + cdnFile, TestPlayer.Root + "/moved");
         InstallerScene.Build();
         ClickWhenShown("[txtContent] " + message);
         File.Move(TestPlayer.Root + "/moved", TestPlayer.Asset + cdnFile);
+        Assert.Equal(installed, FileList().values.Count(i => File.Exists(TestPlayer.Install + i.localFilePath)));
         Assert.True(Player.Run(20), TestPlayer.Output);
         AssertInstalled();
     }
@@ -117,6 +120,32 @@ public class InstallerTests
         ClickWhenShown("[txtContent] 文件解压失败，请检查网络，并重启游戏");
         int checks = TestPlayer.Output.Split("正在检测游戏资源").Length;
         Assert.True(Player.RunUntil(() => TestPlayer.Output.Split("正在检测游戏资源").Length > checks, 5));
+    }
+
+    // a file that cannot be written into the install folder, from the CDN's files or from the game package, fails
+    // the install and keeps the package
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void FailedCopyIntoTheInstallFolderShowsTheErrorAndRetryInstallsAgain(bool fromPackage)
+    {
+        TestPlayer.Setup();
+        string package = TestPlayer.Root + "/data/StreamingAssets/yxlr2/";
+        if (fromPackage)
+        {
+            Directory.CreateDirectory(package);
+            File.WriteAllText(package + "bydr.exe", "old");
+            Directory.CreateSymbolicLink(TestPlayer.Root + "/data/streamingassets", "StreamingAssets");
+        }
+        Directory.CreateDirectory(TestPlayer.Install + "bydr.exe");
+        InstallerScene.Build();
+        ClickWhenShown("[txtContent] 游戏安装失败，请重启游戏");
+        Assert.Equal(fromPackage, File.Exists(package + "bydr.exe"));
+        Assert.DoesNotContain("OpenProcess", TestPlayer.Output);
+
+        Directory.Delete(TestPlayer.Install + "bydr.exe");
+        Assert.True(Player.Run(20), TestPlayer.Output);
+        AssertInstalled();
     }
 
     // a game package in StreamingAssets/yxlr2 is moved into the install folder, then updated from the CDN.

@@ -95,7 +95,7 @@ public static class Program
         Debug.Log("[10] sync package: " + local.status + ", " + Text(local.assetBundle?.LoadAsset<TextAsset>("local")));
         AssetBundleMainAssetLoader window = bundles.LoadAssetBundleAsync("ui.assetbundle");
         AssetBundleMainAssetLoader battle = bundles.LoadSceneAssetBundleAsync("scenes.assetbundle");
-        Wait(() => window.status != EAssetBundleLoadStatus.None && battle.status != EAssetBundleLoadStatus.None);
+        Wait(() => !window.keepWaiting && !battle.keepWaiting);
         Debug.Log("[10] async ui: " + window.status + " (" + string.Join(", ", window.loadedDepAB) + "), scene bundle: " + battle.status);
 
         PrefabCacheManager pool = PrefabCacheManager.Get();
@@ -125,9 +125,10 @@ public static class Program
             Debug.Log("[11] " + info.fileName + " in the disk cache: " + info.IsABExistInDisk());
         }
 
-        bundles.LoadAssetBundleSync("missing.assetbundle");
-        Player.Run(2.5f);
-        Debug.Log("[10] sync missing, after a retry: " + bundles.LoadAssetBundleSync("missing.assetbundle").status);
+        AssetBundleMainAssetLoader missing = bundles.LoadAssetBundleSync("missing.assetbundle");
+        Debug.Log("[10] sync missing: " + missing.status);
+        Wait(() => !missing.keepWaiting);
+        Debug.Log("[10] missing, after its retries: " + missing.status);
         return 0;
     }
 }

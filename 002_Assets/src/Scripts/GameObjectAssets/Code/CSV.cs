@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 namespace ALVELIA
@@ -76,7 +77,7 @@ namespace ALVELIA
             {
                 v = GetRowValue(i, name);
                 v = v.Replace("\\n", "\n");
-                v = v.TrimStart('"').TrimEnd('"');
+                v = v.TrimEnd('\r').TrimStart('"').TrimEnd('"');
             }
             else
             {
@@ -154,7 +155,7 @@ namespace ALVELIA
                     }
                     else
                     {
-                        float.TryParse(sv, out v);
+                        float.TryParse(sv, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v);
                     }
                 }
                 else

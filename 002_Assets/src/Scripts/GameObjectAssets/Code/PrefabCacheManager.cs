@@ -78,7 +78,7 @@ namespace ALVELIA
             var cacheManager = SingletonObject<PrefabCacheManager>.Get();
             if (cacheManager != null && cacheManager.IsDestroyingObject())
             {
-                cacheInfo.DestroyObject(this);
+                cacheManager.DestroyObject(gameObject);
             }
         }
     }

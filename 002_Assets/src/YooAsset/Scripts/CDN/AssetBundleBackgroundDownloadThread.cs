@@ -35,6 +35,7 @@ public class AssetBundleBackgroundDownloadThread : MonoBehaviour
             if(mStatus == EStatus.Downloading)
             {
                 mCurWebRequest.Abort();
+                mCurWebRequest.Dispose();
             }
             else if (mStatus == EStatus.Writing)
             {
@@ -68,6 +69,7 @@ public class AssetBundleBackgroundDownloadThread : MonoBehaviour
                         SyncAssetBundleWriter(bytes);
                     }
                 }
+                mCurWebRequest.Dispose();
                 mCurWebRequest = null;
             }
         }

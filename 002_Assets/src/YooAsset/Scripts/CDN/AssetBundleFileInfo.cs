@@ -104,6 +104,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
         if (webRequest != null)
         {
             webRequest.Abort();
+            webRequest.Dispose();
             webRequest = null;
         }
 
@@ -336,6 +337,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
         if (IsABExistInDisk())
         {
             downloadStatus = EDownloadStatus.LoadSuccess;
+            LoadFromDisk();
             return null;
         }
 
@@ -344,6 +346,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
             if (IsABExistInPkg())
             {
                 downloadStatus = EDownloadStatus.LoadSuccess;
+                LoadFromPkg();
                 return null;
             }
         }
@@ -399,6 +402,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
             errorMsg = webRequest.error;
             errorMsg = "[AssetBundleFileInfo]download failed:" + webRequest.url + ", size=" + size + ", " + errorMsg;
             Debug.LogError(errorMsg);
+            webRequest.Dispose();
             webRequest = null;
             return;
         }
@@ -415,6 +419,8 @@ public class AssetBundleFileInfo : CustomYieldInstruction
                     errorMsg = "[AssetBundleFileInfo]download file failed MD5 not equal:net" + netFileMd5 + ", espect=" + md5;
                     Debug.LogError(errorMsg);
                     File.Delete(path);
+                    webRequest.Dispose();
+                    webRequest = null;
                     return;
                 }
                 File.Move(GetDiskTempFileUrl(md5), GetDiskFileUrl(md5));
@@ -435,6 +441,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
             Debug.LogError(errorMsg);
         }
 
+        webRequest.Dispose();
         webRequest = null;
     }
 
@@ -499,6 +506,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
         catch (System.Exception e)
         {
             Debug.LogError(e + ", " + fileName);
+            downloadStatus = EDownloadStatus.LoadFailed;
         }
     }
     

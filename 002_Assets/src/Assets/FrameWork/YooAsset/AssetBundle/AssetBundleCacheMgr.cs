@@ -188,6 +188,11 @@ public class AssetBundleCacheMgr : SingletonObject<AssetBundleCacheMgr>, IAssetB
         }
         
         cacheInfo.ab = AssetBundle.LoadFromFile(localUrl);
+        if (cacheInfo.ab == null)
+        {
+            OnFailed(cacheInfo.fileInfo);
+            return;
+        }
         cacheInfo.status = EAssetBundleLoadStatus.Success;
 
         cacheInfo.OnSuccess();
@@ -199,6 +204,7 @@ public class AssetBundleCacheMgr : SingletonObject<AssetBundleCacheMgr>, IAssetB
         if (mCacheInfoList.TryGetValue(fileInfo.md5, out cacheInfo))
         {
             cacheInfo.status = EAssetBundleLoadStatus.Failed;
+            mCacheInfoList.Remove(fileInfo.md5);
         
             cacheInfo.OnFailed();
             return;

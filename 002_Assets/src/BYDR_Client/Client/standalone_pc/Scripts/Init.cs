@@ -430,8 +430,9 @@ public class Init : MonoBehaviour
                 Debug.Log("setting=" + setting);
                 for (int i = 0; i < 5; i++)
                 {
-                    var webReq = UnityWebRequest.Get(setting);
-                    await webReq.SendWebRequest();
+                    using var webReq = UnityWebRequest.Get(setting);
+                    webReq.SendWebRequest();
+                    await UniTask.WaitUntil(() => webReq.isDone);
                     if (webReq.isDone && !webReq.isHttpError && !webReq.isNetworkError)
                     {
                         gameName = System.Text.Encoding.UTF8.GetString(webReq.downloadHandler.data);
@@ -476,8 +477,9 @@ public class Init : MonoBehaviour
             var downloadedContent = "";
             for (int i = 0; i < 5; i++)
             {
-                var downloadFileRequest = UnityWebRequest.Get(fileListUrl);
-                await downloadFileRequest.SendWebRequest();
+                using var downloadFileRequest = UnityWebRequest.Get(fileListUrl);
+                downloadFileRequest.SendWebRequest();
+                await UniTask.WaitUntil(() => downloadFileRequest.isDone);
 
                 if (downloadFileRequest.isDone && !downloadFileRequest.isHttpError &&
                     !downloadFileRequest.isNetworkError)
@@ -612,9 +614,11 @@ public class Init : MonoBehaviour
             for (int i = 0; i < 5; i++)
             {
                 var webReq = UnityWebRequest.Get(requestUrl);
+                info.webReq?.Dispose();
                 info.webReq = webReq;
 
-                await webReq.SendWebRequest();
+                webReq.SendWebRequest();
+                await UniTask.WaitUntil(() => webReq.isDone);
 
                 if (webReq.isDone && !webReq.isHttpError && !webReq.isNetworkError)
                 {
@@ -649,6 +653,7 @@ public class Init : MonoBehaviour
             failedFileList.Add(info);
         }
 
+        info.webReq?.Dispose();
         info.webReq = null;
     }
 
@@ -785,7 +790,15 @@ public class Init : MonoBehaviour
         {
             var path = srcFileList[i].ToLower();
             var topath = path.Replace(fromDir, toDir);
-            Copy(path, topath);
+            try
+            {
+                Copy(path, topath);
+            }
+            catch (Exception)
+            {
+                errorMsg = "游戏安装失败，请重启游戏";
+                yield break;
+            }
             if (i % 10 == 0)
             {
                 yield return new WaitForEndOfFrame();
@@ -852,6 +865,7 @@ public class Init : MonoBehaviour
         catch (Exception e)
         {
             Debug.LogError(e.StackTrace);
+            throw;
         }
     }
 
@@ -1044,8 +1058,8 @@ public class Init : MonoBehaviour
         try
         {
             SevenZip.Compression.LZMA.Decoder coder = new SevenZip.Compression.LZMA.Decoder();
-            FileStream input = new FileStream(inFile, FileMode.Open);
-            FileStream output = new FileStream(outFile, FileMode.Create);
+            using FileStream input = new FileStream(inFile, FileMode.Open);
+            using FileStream output = new FileStream(outFile, FileMode.Create);
 
             // Read the decoder properties  
             byte[] properties = new byte[5];

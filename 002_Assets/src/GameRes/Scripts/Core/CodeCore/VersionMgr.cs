@@ -37,7 +37,7 @@ namespace ALVELIA
 
                 Debug.Log("versionURL=" + versionURL);
 
-                var webRequest = UnityWebRequest.Get(versionURL);
+                using var webRequest = UnityWebRequest.Get(versionURL);
                 await webRequest.SendWebRequest();
 
                 if (webRequest.isDone && webRequest.result == UnityWebRequest.Result.Success)
@@ -66,7 +66,7 @@ namespace ALVELIA
 
             Debug.Log("UpdateInfo=" + url);
 
-            UnityWebRequest webRequest = UnityWebRequest.Get(url);
+            using UnityWebRequest webRequest = UnityWebRequest.Get(url);
 
             yield return webRequest.SendWebRequest();
 
@@ -83,7 +83,7 @@ namespace ALVELIA
         {
             string url = GetApkDownloadUrl() + ".md5" + Util.TimeStamp();
             Debug.Log("download apk md5:" + url);
-            UnityWebRequest webRequest = UnityWebRequest.Get(url);
+            using UnityWebRequest webRequest = UnityWebRequest.Get(url);
 
             yield return webRequest.SendWebRequest();
 

@@ -133,7 +133,7 @@ public class AssetBundleDownloadThreadMgr : SingletonObject<AssetBundleDownloadT
                     {
                         return 1;
                     }
-                    return -1;
+                    return info1.fileInfo.netFileSystemIndex < info2.fileInfo.netFileSystemIndex ? -1 : 0;
                 });
             }
 
@@ -232,6 +232,13 @@ public class AssetBundleDownloadThreadMgr : SingletonObject<AssetBundleDownloadT
                 ThreadFileGroupInfo group = mGroupList.Peek();
                 if(group.curRetryCount >= 10)
                 {
+                    foreach(ThreadFileInfo file in group.fileInfoList)
+                    {
+                        if(file.cb != null)
+                        {
+                            file.cb.OnFailed(file.fileInfo);
+                        }
+                    }
                     mGroupList.Dequeue();
                     return;
                 }

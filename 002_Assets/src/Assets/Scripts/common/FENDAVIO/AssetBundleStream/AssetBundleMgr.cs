@@ -60,6 +60,10 @@ public class AssetBundleMgr : SingletonObject<AssetBundleMgr>
     {
         name = name.ToLower();
         AssetBundleMainAssetLoader loader = LoadAssetBundle(name, false);
+        if (loader == null)
+        {
+            return null;
+        }
         loader.isScene = true;
         mSceneLoader = loader;
         return loader;
@@ -69,8 +73,9 @@ public class AssetBundleMgr : SingletonObject<AssetBundleMgr>
     {
         if (mAssetBundleMainAssetLoaderList.TryGetValue(name, out var loader))
         {
-            if (loader.status == EAssetBundleLoadStatus.None)
+            if (loader.status == EAssetBundleLoadStatus.None || loader.status == EAssetBundleLoadStatus.Failed)
             {
+                loader.status = EAssetBundleLoadStatus.Loading;
                 loader.loadedDepAB.Clear();
                 SingletonObject<AssetBundleCacheMgr>.Get().LoadAssetBundle(loader.fileInfo, loader, isSync);
                 foreach (AssetBundleFileInfo depInfo in loader.fileInfo.depList)

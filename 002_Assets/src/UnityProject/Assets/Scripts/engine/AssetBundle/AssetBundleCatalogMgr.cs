@@ -114,7 +114,7 @@ public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
     {
         var fsurl = AppSetting.GetAssetUrl() + AppSetting.GetFileSystemNameMd5Runtime() + Util.TimeStamp();
  
-        var webReq = UnityEngine.Networking.UnityWebRequest.Get(fsurl);
+        using var webReq = UnityEngine.Networking.UnityWebRequest.Get(fsurl);
         yield return webReq.SendWebRequest();
         if (webReq.isDone
             && !webReq.isHttpError
@@ -268,7 +268,7 @@ public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
     {
         string fsFileUrl = AppSetting.GetPkgAssetUrl() + "filelist.yxlr";
         var str = SyncHttpText(fsFileUrl, null);
-        if (str != null)
+        if (!string.IsNullOrEmpty(str))
         {
             var lines = str.Split('\n');
             foreach (var line in lines)
@@ -566,7 +566,7 @@ public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
     {
         try
         {
-            var webReq = UnityEngine.Networking.UnityWebRequest.Get(url);
+            using var webReq = UnityEngine.Networking.UnityWebRequest.Get(url);
             webReq.SendWebRequest();
             do { } while (!webReq.isDone);
             if (webReq.isDone)

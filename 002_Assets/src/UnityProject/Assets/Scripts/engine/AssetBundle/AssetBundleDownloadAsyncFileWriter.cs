@@ -27,6 +27,7 @@ public class AssetBundleDownloadAsyncFileWriter : CustomYieldInstruction
         catch (Exception)
         {
             Debug.LogError("AssetBundleDownloadAsyncFileWriter failed:" + fileName);
+            mFileStream?.Close();
             mSuccess = false;
         }
     }
@@ -70,7 +71,7 @@ public class AssetBundleDownloadAsyncFileWriter : CustomYieldInstruction
             {
                 System.IO.Directory.CreateDirectory(directory);
             }
-            FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
+            using FileStream fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
             fileStream.Write(bytes, offset, size);
             fileStream.Close();
             return true;

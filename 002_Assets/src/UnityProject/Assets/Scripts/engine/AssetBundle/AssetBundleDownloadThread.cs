@@ -59,6 +59,7 @@ public class AssetBundleDownloadThread : MonoBehaviour
                 Retry(mCurGroup);
             }
 
+            mCurWebRequest.Dispose();
             mCurWebRequest = null;
             mCurGroup = null;
         }
@@ -135,6 +136,7 @@ public class AssetBundleDownloadThread : MonoBehaviour
                     Retry(mCurGroup);
                 }
 
+                mCurWebRequest.Dispose();
                 mCurWebRequest = null;
                 mCurGroup = null;
 
@@ -220,7 +222,7 @@ public class AssetBundleDownloadThread : MonoBehaviour
     {
         try
         {
-            var webReq = UnityWebRequest.Get(url);
+            using var webReq = UnityWebRequest.Get(url);
             webReq.SendWebRequest();
             while (!webReq.isDone)
             {
