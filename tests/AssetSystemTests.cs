@@ -54,7 +54,7 @@ public class AssetSystemTests
         AssetBundleCatalogMgr catalog = Register();
         File.WriteAllText(CdnCatalogMd5, "0123456789abcdef0123456789abcdef");
         Assert.True(catalog.IsRemoteCatalogChanged());
-        catalog.StartCheckRemoateCatalogChanged();
+        catalog.StartCheckRemoteCatalogChanged();
         Assert.True(Player.RunUntil(() => catalog.isRemoteCatalogChanged, 5));
 
         File.Delete(CdnCatalogMd5);

@@ -38,7 +38,7 @@ public static class Program
 
         Debug.Log("[6] catalog: " + catalog.infoList.Count + " bundles, package files: " + string.Join(" ", catalog.localFileList).Trim());
         Debug.Log("[6] remote catalog changed: " + catalog.IsRemoteCatalogChanged() + ", net connected: " + AssetBundleCatalogMgr.IsNetConnected());
-        catalog.StartCheckRemoateCatalogChanged();
+        catalog.StartCheckRemoteCatalogChanged();
         Player.Run(0.5f);
         Debug.Log("[6] remote check (coroutine): " + catalog.isRemoteCatalogChanged);
 

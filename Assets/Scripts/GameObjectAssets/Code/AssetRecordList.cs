@@ -31,11 +31,11 @@ namespace ALVELIA
 
         public Info FindKey(string key)
         {
-            foreach (var kvp in mKeyList)
+            foreach (var info in mKeyList)
             {
-                if (kvp.key == key)
+                if (info.key == key)
                 {
-                    return kvp;
+                    return info;
                 }
             }
             return null;

@@ -11,11 +11,11 @@ namespace ALVELIA
         string[] mHeadNames;
         List<Row> mRows = new List<Row>();
 
-        public CSV(string fileName, string s, char delta)
+        public CSV(string fileName, string s, char delimiter)
         {
             mFileName = fileName;
             var lines = s.Split('\n');
-            mHeadNames = lines[0].Split(delta);
+            mHeadNames = lines[0].Split(delimiter);
             for(int i = 0; i < mHeadNames.Length; i++)
             {
                 mHeadNames[i].Replace("\n", "");
@@ -25,7 +25,7 @@ namespace ALVELIA
             {
                 if(!lines[i].StartsWith("#") && !string.IsNullOrWhiteSpace(lines[i]))
                 {
-                    string[] columns = lines[i].Split(delta);
+                    string[] columns = lines[i].Split(delimiter);
                     if(columns.Length == mHeadNames.Length)
                     {
                         Row row = new Row();

@@ -53,12 +53,12 @@ namespace ALVELIA
         {
             if (mDisableObjectList.Count > 0)
             {
-                foreach (var kvp in mDisableObjectList)
+                foreach (var obj in mDisableObjectList)
                 {
-                    if (kvp != null)
+                    if (obj != null)
                     {
-                        kvp.transform.SetParent(null);
-                        cacheObjects.Enqueue(kvp);
+                        obj.transform.SetParent(null);
+                        cacheObjects.Enqueue(obj);
                     }
                 }
                 mDisableObjectList.Clear();
@@ -109,9 +109,9 @@ namespace ALVELIA
         {
             if (mDestroyingCacheList.Count > 0)
             {
-                foreach (var kvp in mDestroyingCacheList)
+                foreach (var cacheInfo in mDestroyingCacheList)
                 {
-                    kvp.UpdateDisableObject();
+                    cacheInfo.UpdateDisableObject();
                 }
                 mDestroyingCacheList.Clear();
             }

@@ -101,7 +101,7 @@ public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
         return false;
     }
 
-    public void StartCheckRemoateCatalogChanged()
+    public void StartCheckRemoteCatalogChanged()
     {
         if (mRemoteCatalogChanged)
         {
@@ -159,7 +159,7 @@ public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
 
     void LoadFileSystem()
     {
-        var pt1 = Time.realtimeSinceStartup;
+        var startTime = Time.realtimeSinceStartup;
 
         try
         {
@@ -248,7 +248,7 @@ public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
             Debug.LogError(e);
         }
 
-        Debug.Log("Load catalog use time:" + (Time.realtimeSinceStartup - pt1));
+        Debug.Log("Load catalog use time:" + (Time.realtimeSinceStartup - startTime));
     }
 
     void LinkDepAsset()

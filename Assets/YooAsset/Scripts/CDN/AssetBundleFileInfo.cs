@@ -7,7 +7,7 @@ using Cysharp.Threading.Tasks;
 
 public class AssetBundleFileInfo : CustomYieldInstruction
 {
-    public enum EscryptType
+    public enum EEncryptType
     {
         Null = 0,   //不加密
         Offset,     //offset加密
@@ -20,8 +20,8 @@ public class AssetBundleFileInfo : CustomYieldInstruction
     public int size = 0;
     public string md5 = "";
     public byte fileType = 0;         //0== data, 1 == raw_img, 2 == icon, 3 == sound
-    public EscryptType enscryptType = EscryptType.Null;
-    public int enscryptParameter = 0;
+    public EEncryptType encryptType = EEncryptType.Null;
+    public int encryptParameter = 0;
     public string fileNameWithMd5 = "";
     public List<int> depAssetIndexList = new List<int>();     //非直接获取依赖列表。使用 assetBundle.GetAllDependencies获取。
     public List<AssetBundleFileInfo> depList = new List<AssetBundleFileInfo>();
@@ -72,8 +72,8 @@ public class AssetBundleFileInfo : CustomYieldInstruction
         size = reader.ReadInt32();
         md5 = reader.ReadString();
         fileType = reader.ReadByte();
-        enscryptType = (EscryptType)reader.ReadInt32();
-        enscryptParameter = reader.ReadInt32();
+        encryptType = (EEncryptType)reader.ReadInt32();
+        encryptParameter = reader.ReadInt32();
         int depAssetCount = reader.ReadInt32();
         if (depAssetCount > 0)
         {
@@ -137,8 +137,8 @@ public class AssetBundleFileInfo : CustomYieldInstruction
                 break;
             }
 
-            int faildedCount = UpdateAllDependencies();
-            if (faildedCount > 0)
+            int failedCount = UpdateAllDependencies();
+            if (failedCount > 0)
             {
                 break;
             }
@@ -173,8 +173,8 @@ public class AssetBundleFileInfo : CustomYieldInstruction
                 break;
             }
 
-            int faildedCount = UpdateAllDependencies();
-            if (faildedCount > 0)
+            int failedCount = UpdateAllDependencies();
+            if (failedCount > 0)
             {
                 RetryFailedDependencies();
                 await Task.Yield();
@@ -235,12 +235,12 @@ public class AssetBundleFileInfo : CustomYieldInstruction
 
     int UpdateAllDependencies()
     {
-        int faildedCount = 0;
+        int failedCount = 0;
 
         DownloadUpdate();
         if (downloadStatus == EDownloadStatus.LoadFailed)
         {
-            ++faildedCount;
+            ++failedCount;
         }
 
         foreach (AssetBundleFileInfo dep in depList)
@@ -248,11 +248,11 @@ public class AssetBundleFileInfo : CustomYieldInstruction
             dep.DownloadUpdate();
             if (dep.downloadStatus == EDownloadStatus.LoadFailed)
             {
-                ++faildedCount;
+                ++failedCount;
             }
         }
 
-        return faildedCount;
+        return failedCount;
     }
 
     public void LoadAllDependencies()
@@ -295,7 +295,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
         }
         else
         {
-            if(enscryptType == EscryptType.Null || enscryptType == EscryptType.Offset)
+            if(encryptType == EEncryptType.Null || encryptType == EEncryptType.Offset)
             {
                 if (IsABExistInPkg())
                 {
@@ -341,7 +341,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
             return null;
         }
 
-        if (enscryptType == EscryptType.Null || enscryptType == EscryptType.Offset)
+        if (encryptType == EEncryptType.Null || encryptType == EEncryptType.Offset)
         {
             if (IsABExistInPkg())
             {
@@ -481,19 +481,19 @@ public class AssetBundleFileInfo : CustomYieldInstruction
 
         try
         {
-            if (enscryptType == EscryptType.Null)
+            if (encryptType == EEncryptType.Null)
             {
                 assetBundle = AssetBundle.LoadFromFile(localUrl);
             }
-            else if (enscryptType == EscryptType.Offset)
+            else if (encryptType == EEncryptType.Offset)
             {
-                assetBundle = AssetBundle.LoadFromFile(localUrl, 0, (ulong)enscryptParameter);
+                assetBundle = AssetBundle.LoadFromFile(localUrl, 0, (ulong)encryptParameter);
             }
-            else if (enscryptType == EscryptType.Xor)
+            else if (encryptType == EEncryptType.Xor)
             {
                 if (stream == null)
                 {
-                    stream = new AssetBundleEncryptStream((byte)enscryptParameter, localUrl, FileMode.Open, FileAccess.Read, FileShare.None, 4096, false);
+                    stream = new AssetBundleEncryptStream((byte)encryptParameter, localUrl, FileMode.Open, FileAccess.Read, FileShare.None, 4096, false);
                 }
                 assetBundle = AssetBundle.LoadFromStream(stream);
             }

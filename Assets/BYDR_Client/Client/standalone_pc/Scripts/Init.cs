@@ -168,13 +168,13 @@ public class Init : MonoBehaviour
         {
             SetProgressInfo("准备完毕，可以开始游戏了");
             {
-                GameStartCoroutine().Forget();
+                GameStartAsync().Forget();
             }
         }
     }
 
 
-    async UniTask GameStartCoroutine()
+    async UniTask GameStartAsync()
     {
         var installPath = _installPath;
         OpenProcess(installPath + GameName);
@@ -206,16 +206,16 @@ public class Init : MonoBehaviour
 
     private void CalculateProgressInfo()
     {
-        double gigaByte = Math.Pow(2, 20);
+        double megaByte = Math.Pow(2, 20);
         double networkSpeed = GetNetworkSpeed();
         double curSize = GetCurSize();
         double maxSize = GetMaxSize();
 
-        var speedMb = Math.Round(networkSpeed / gigaByte, 2);
+        var speedMb = Math.Round(networkSpeed / megaByte, 2);
         string txtDownSpeed = "下载速度：" + speedMb + "MB/S";
 
-        double curSizeMb = Math.Round(curSize / gigaByte, 2);
-        double maxSizeMb = Math.Round(maxSize / gigaByte, 2);
+        double curSizeMb = Math.Round(curSize / megaByte, 2);
+        double maxSizeMb = Math.Round(maxSize / megaByte, 2);
         string txtDownVolume = "下载游戏资源：" + curSizeMb + "MB/" + maxSizeMb + "MB";
 
         networkSpeed = networkSpeed == 0 ? 10000000 : networkSpeed;
@@ -225,11 +225,11 @@ public class Init : MonoBehaviour
 
     private string GetTimeStr(int timeBySecond)
     {
-        int hours12 = 60 * 60;
+        int hours = 60 * 60;
         int minutes = 60;
 
-        int curHour = timeBySecond / hours12;
-        int curMinute = (timeBySecond % hours12) / minutes;
+        int curHour = timeBySecond / hours;
+        int curMinute = (timeBySecond % hours) / minutes;
         int curSecond = timeBySecond % minutes;
 
         string hourStr = curHour.ToString("D2");
@@ -999,9 +999,9 @@ public class Init : MonoBehaviour
                 {
                     long GB_SIZE = 1024 * 1024 * 1024;
                     var szAvailable = (long) dInfo.AvailableFreeSpace / GB_SIZE;
-                    var diverName = GetDriver(dInfo.Name);
+                    var driverName = GetDriver(dInfo.Name);
 
-                    if (diverName == name)
+                    if (driverName == name)
                     {
                         return szAvailable;
                     }

@@ -32,8 +32,8 @@ namespace ALVELIA
         {
             if (updateType == EUpdateType.None)
             {
-                string cp = AppSetting.GetChannelName();
-                string versionURL = AppSetting.GetCDN() + cp + "/pc/" + cp + "version.yxlr" + Util.TimeStamp();
+                string channelName = AppSetting.GetChannelName();
+                string versionURL = AppSetting.GetCDN() + channelName + "/pc/" + channelName + "version.yxlr" + Util.TimeStamp();
 
                 Debug.Log("versionURL=" + versionURL);
 

@@ -22,10 +22,10 @@ namespace ALVELIA
             }
         }
 
-        public void Parse(string content, char splitor)
+        public void Parse(string content, char separator)
         {
             initContent = content;
-            string[] values = content.Split(splitor);
+            string[] values = content.Split(separator);
             foreach (var a in values)
             {
                 if (!string.IsNullOrEmpty(a))
