@@ -140,7 +140,7 @@ namespace ALVELIA
             }
             else
             {
-                obj = GameObject.Instantiate(prefab, par) as GameObject;
+                obj = GameObject.Instantiate(prefab, par);
             }
             return obj;
         }

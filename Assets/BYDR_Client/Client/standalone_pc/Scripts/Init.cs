@@ -176,8 +176,7 @@ public class Init : MonoBehaviour
 
     async UniTask GameStartAsync()
     {
-        var installPath = _installPath;
-        OpenProcess(installPath + GameName);
+        OpenProcess(_installPath + GameName);
         await UniTask.Delay(TimeSpan.FromSeconds(1f));
         Application.Quit(0);
     }
@@ -332,7 +331,7 @@ public class Init : MonoBehaviour
         {
             ulong curSize = 0, maxSize = 0;
             this.GetTotalSize(ref curSize, ref maxSize);
-            return (float) curSize / (float) maxSize;
+            return (float) curSize / maxSize;
         }
     }
 
@@ -361,7 +360,7 @@ public class Init : MonoBehaviour
             }
             else if (update.status == StandalonePkgInfo.EStatus.Loading && update.webReq != null)
             {
-                curSize += (ulong) ((float) update.size * update.webReq.downloadProgress);
+                curSize += (ulong) (update.size * update.webReq.downloadProgress);
             }
         }
     }
@@ -406,7 +405,7 @@ public class Init : MonoBehaviour
     {
         if (size > 0)
         {
-            mSlider.value = (float) i / (float) size;
+            mSlider.value = (float) i / size;
         }
         else
         {
@@ -484,9 +483,7 @@ public class Init : MonoBehaviour
                 if (downloadFileRequest.isDone && !downloadFileRequest.isHttpError &&
                     !downloadFileRequest.isNetworkError)
                 {
-                    var resJson = downloadFileRequest.downloadHandler.text;
-
-                    downloadedContent = resJson;
+                    downloadedContent = downloadFileRequest.downloadHandler.text;
 
                     break;
                 }
@@ -624,8 +621,7 @@ public class Init : MonoBehaviour
                 {
                     try
                     {
-                        var url = destUrl + ".lzma";
-                        File.WriteAllBytes(url, webReq.downloadHandler.data);
+                        File.WriteAllBytes(destUrl + ".lzma", webReq.downloadHandler.data);
                         success = true;
                         info.status = StandalonePkgInfo.EStatus.Success;
                         Debug.Log("DownloadSuccess:" + info.localFilePath);
@@ -972,7 +968,7 @@ public class Init : MonoBehaviour
                 if (dInfo.DriveType == System.IO.DriveType.Fixed && dInfo.IsReady)
                 {
                     long GB_SIZE = 1024 * 1024 * 1024;
-                    var szAvailable = (long) dInfo.AvailableFreeSpace / GB_SIZE;
+                    var szAvailable = dInfo.AvailableFreeSpace / GB_SIZE;
                     if (szAvailable > maximum)
                     {
                         maximum = szAvailable;
@@ -998,7 +994,7 @@ public class Init : MonoBehaviour
                 if (dInfo.DriveType == System.IO.DriveType.Fixed && dInfo.IsReady)
                 {
                     long GB_SIZE = 1024 * 1024 * 1024;
-                    var szAvailable = (long) dInfo.AvailableFreeSpace / GB_SIZE;
+                    var szAvailable = dInfo.AvailableFreeSpace / GB_SIZE;
                     var driverName = GetDriver(dInfo.Name);
 
                     if (driverName == name)
