@@ -541,7 +541,7 @@ public class AssetBundleCatalogMgr : SingletonObject<AssetBundleCatalogMgr>
             {
                 if (!AppSetting.clientSetting.isRelease)
                 {
-                    Debug.LogFormat("[CoBackgroundLoad] local\x0020success:{0}", info.fileName);
+                    Debug.LogFormat("[CoBackgroundLoad] local success:{0}", info.fileName);
                 }
             }
         }

@@ -41,7 +41,7 @@ public class AssetBundleDownloadAsyncFileWriter : CustomYieldInstruction
             // Shouldn't have to Flush, as the file should be flushed
             // when the stream is closed, but the Flush shouldn't hurt.
             stream.Close();
-            mSuccess = true; ;
+            mSuccess = true;
         }
     }
     static public string GetDiskFileUrl(string md5)

@@ -180,7 +180,7 @@ public class AssetBundleFileInfo : CustomYieldInstruction
                 await Task.Yield();
                 if (IsAnyABLoadFailed())
                 {
-                    break; ;
+                    break;
                 }
                 else
                 {

@@ -123,7 +123,7 @@ public class Init : MonoBehaviour
         else
         {
             string driverName = FindAvailableDriver();
-            _installPath = driverName + ":/bydr/";
+            _installPath = driverName + ":/" + InstallRootDirName + "/";
             Debug.Log("found a new driver:" + _installPath);
         }
 
@@ -256,8 +256,8 @@ public class Init : MonoBehaviour
 
     private bool SearchGame()
     {
-        _installPath = Application.streamingAssetsPath + "/yxlr2/";
-        var driverName = SearchGame(InstallRootDirName + "/" + mGameName + ".exe");
+        _installPath = GetGamePkgDir();
+        var driverName = SearchGame(InstallRootDirName + "/" + GameName);
         if (!String.IsNullOrEmpty(driverName))
         {
             _installPath = driverName + ":/" + InstallRootDirName + "/";

@@ -176,11 +176,11 @@ public class AppSetting
 
     public static string GetFileSystemNameRuntime()       //debug_1.0.59_FileSystem.dornevik
     {
-        return GetChannelName() + "_" + Util.GetVersion() + "_" + "FileSystem" + ".dornevik"; ;
+        return GetChannelName() + "_" + Util.GetVersion() + "_" + "FileSystem" + ".dornevik";
     }
 
     public static string GetFileSystemNameMd5Runtime()    //debug_1.0.59_FileSystemMd5.dornevik
     {
-        return GetChannelName() + "_" + Util.GetVersion() + "_" + "FileSystemMd5" + ".dornevik"; ;
+        return GetChannelName() + "_" + Util.GetVersion() + "_" + "FileSystemMd5" + ".dornevik";
     }
 }
