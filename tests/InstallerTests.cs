@@ -4,7 +4,7 @@ using ALVELIA;
 using UnityEngine;
 using Xunit;
 
-// the installer's jobs, each run as the installer example starts it, on a file:// copy of the sample CDN
+// the installer, each case run as the installer example starts it, on a file:// copy of the sample CDN
 public class InstallerTests
 {
     static TConfigList<StandalonePkgInfo> FileList()
